@@ -284,7 +284,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
                         replyProps.ReplyTo = m_CallBackQueueName;
                         replyProps.Timestamp = new AmqpTimestamp(DateTime.Now.ToFileTimeUtc());
                         // Start notice has no body; a failure to send it does not stop the task.
-                        m_CallBackConsumer.Model.BasicPublish("", m_ReplyTo, replyProps);
+                        m_CallBackConsumer.Model.BasicPublish("", m_ReplyTo, replyProps, ReadOnlyMemory<byte>.Empty);
                     }
                     catch (Exception ex)
                     {
