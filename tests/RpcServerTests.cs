@@ -51,12 +51,14 @@ namespace RaldaNo.TDMessage.RabbitMQ.Tests
             Assert.Equal("ReadyToProcess", ready.Props.MessageId);
             client.Answer(ready, "Confirmed", body, contentEncoding);
             var replies = new List<(IBasicProperties Props, byte[] Body)>();
+            (IBasicProperties Props, byte[] Body) reply;
             do
             {
-                replies.Add(client.Next());
-                Assert.Equal(taskId + "~", replies[replies.Count - 1].Props.CorrelationId);
+                reply = client.Next();
+                Assert.Equal(taskId + "~", reply.Props.CorrelationId);
+                replies.Add(reply);
             }
-            while (replies[replies.Count - 1].Props.MessageId != "Completed" && replies[replies.Count - 1].Props.MessageId != "Failed");
+            while (reply.Props.MessageId != "Completed" && reply.Props.MessageId != "Failed");
             return replies;
         }
 
