@@ -157,7 +157,7 @@ namespace RaldaNo.TDMessage.RabbitMQ
                     // Reconnected fires only if a shutdown was seen earlier, so the first connect
                     // is not reported as a reconnect.
                     if (DisconnectionTime.HasValue && OnReconnected != null)
-                        OnReconnected(m_Connection, System.EventArgs.Empty);
+                        OnReconnected(this, System.EventArgs.Empty);
                     return true;
                 }
                 else
@@ -183,10 +183,12 @@ namespace RaldaNo.TDMessage.RabbitMQ
 
             m_Log.Info("RabbitMQ Client is trying to connect");
 
-            // Threads that lose the race wait here; the retry body still runs for them even if the
-            // winner has already connected.
+            // Threads that lose the race wait here and return once the winner has connected.
             lock (m_SyncRoot)
             {
+                if (IsConnected)
+                    return true;
+
                 if (m_Connection != null)
                 {
                     m_Connection.ConnectionShutdown -= OnConnectionShutdown;

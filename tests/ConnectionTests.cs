@@ -9,12 +9,36 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RaldaNo.TDMessage.RabbitMQ.Tests
 {
     public class ConnectionTests
     {
+        /// <summary>
+        /// Hands on to a real ConnectionFactory, opening each connection slowly, and keeps them so
+        /// a test can count them.
+        /// </summary>
+        public class SlowFactory : DispatchProxy
+        {
+            public readonly IConnectionFactory Factory = new ConnectionFactory();
+            public readonly List<IConnection> Opened = new List<IConnection>();
+            public readonly ManualResetEventSlim Opening = new ManualResetEventSlim();
+
+            protected override object Invoke(MethodInfo targetMethod, object[] args)
+            {
+                Opening.Set();
+                Thread.Sleep(500);
+                var connection = (IConnection)targetMethod.Invoke(Factory, args);
+                lock (Opened)
+                    Opened.Add(connection);
+                return connection;
+            }
+        }
+
         [Fact]
         public void ConfigureServices_BindsSettingsAndOneConnection()
         {
@@ -52,6 +76,22 @@ namespace RaldaNo.TDMessage.RabbitMQ.Tests
 
             connection.Dispose();
             Assert.False(connection.IsConnected);
+        }
+
+        [Fact]
+        public void TryConnect_FromTwoThreadsOpensOneConnection()
+        {
+            var proxy = DispatchProxy.Create<IConnectionFactory, SlowFactory>();
+            var factory = (SlowFactory)(object)proxy;
+            using (var connection = new PersistentConnection(proxy))
+            {
+                var first = Task.Run(() => connection.TryConnect());
+                factory.Opening.Wait();
+                var second = Task.Run(() => connection.TryConnect());
+                Assert.True(first.Result && second.Result);
+                Assert.Single(factory.Opened);
+            }
+            factory.Opened.ForEach(opened => opened.Dispose());
         }
 
         [Fact]

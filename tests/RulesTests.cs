@@ -1,4 +1,6 @@
 using Newtonsoft.Json;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
 using RaldaNo.TDMessage.RabbitMQ.Examples.Worker;
 using RaldaNo.TDMessage.RabbitMQ.RPC;
 using System;
@@ -14,6 +16,25 @@ namespace RaldaNo.TDMessage.RabbitMQ.Tests
         public class ProgressHolder
         {
             public IRPCProgress Progress { get; set; }
+        }
+
+        /// <summary>
+        /// Lets a test call ReplyBackAndWait, as a subclass of RPCBase does.
+        /// </summary>
+        private class Requester : RPCBase
+        {
+            public Requester(IPersistentConnection connection) : base(connection, "requests")
+            {
+            }
+
+            protected override void CallBackConsumer_Received(object model, BasicDeliverEventArgs ea)
+            {
+            }
+
+            public Task<CommModel> Ask(IBasicProperties props)
+            {
+                return ReplyBackAndWait("replies", props);
+            }
         }
 
         [Fact]
@@ -55,6 +76,25 @@ namespace RaldaNo.TDMessage.RabbitMQ.Tests
 
             using (var cts = new CancellationTokenSource(50))
                 await Assert.ThrowsAsync<OperationCanceledException>(() => new TaskCompletionSource<int>().WaitAsync(cts.Token));
+        }
+
+        [Fact]
+        public void ReplyBackAndWait_EndsWhenThePublishFails()
+        {
+            using (var connection = new PersistentConnection(new ConnectionFactory()))
+            using (var requester = new Requester(connection))
+            {
+                Assert.True(connection.TryConnectFast());
+                using (var channel = connection.CreateModel())
+                {
+                    // Connect is not called, so the requester has no channel to publish on.
+                    var props = channel.CreateBasicProperties();
+                    props.CorrelationId = "c1";
+                    var reply = requester.Ask(props);
+                    Assert.True(reply.Wait(TimeSpan.FromSeconds(5)));
+                    Assert.NotNull(reply.Result.Exception);
+                }
+            }
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using RabbitMQ.Client.Events;
 using RaldaNo.Logger;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,7 +20,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
         private readonly ILogWrapper m_Log = LogWrapperManager.GetLogWrapper(MethodBase.GetCurrentMethod().DeclaringType, false);
         /// <summary>
         /// Each pending request owns one entry; entries are removed on reply by subclasses, or on
-        /// cancellation, cleanout or a forced reconnect.
+        /// a failed publish, timeout, cancellation, cleanout or a forced reconnect.
         /// </summary>
         protected readonly ConcurrentDictionary<string, TaskCompletionSource<CommModel>> m_CallbackMapper = new ConcurrentDictionary<string, TaskCompletionSource<CommModel>>();
         protected readonly JsonSerializerSettings m_SerializerSettings;
@@ -273,8 +274,8 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
             var dataBytes = new ReadOnlyMemory<byte>(body);
 
             m_Log.InfoFormat("Reply to {0}. corrId:{1} msgId:{2} ({3} bytes)...", replyTo, corrId, props.MessageId, dataBytes.Length);
-            // A publish failure is only logged; the call still waits and will end by timeout,
-            // cancellation or cleanout.
+            // A publish failure removes the entry and faults the wait, so the call ends at once
+            // with the exception instead of waiting for a reply that cannot come.
             try
             {
                 ((DefaultBasicConsumer)m_CallBackConsumer).Model.BasicPublish("", replyTo, props, dataBytes);
@@ -282,6 +283,8 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
             catch (Exception ex)
             {
                 m_Log.ErrorFormat("Could not publish to queue {0}", replyTo, ex);
+                m_CallbackMapper.TryRemove(new KeyValuePair<string, TaskCompletionSource<CommModel>>(corrId, tcs));
+                tcs.TrySetException(ex);
             }
 
             m_Log.Info("   Waiting answer for the reply...");
@@ -295,6 +298,8 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
                 if (!t.IsFaulted && t.Exception == null)
                     return t.Result;
 
+                // A timed-out request no longer waits, so its entry goes too.
+                m_CallbackMapper.TryRemove(new KeyValuePair<string, TaskCompletionSource<CommModel>>(corrId, tcs));
                 return new CommModel()
                 {
                     CorrelationId = corrId,

@@ -428,9 +428,15 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
 
             m_Log.WarnFormat("[{2}] Received command: {0} - {1}", ea.BasicProperties.MessageId, System.Text.Encoding.UTF8.GetString(ea.Body.ToArray()), m_ProcessingId);
             // Only CANCEL has an effect; other commands are just logged.
+            // The task may end and dispose its token source at the same moment; that CANCEL is
+            // then late and dropped.
             if (ea.BasicProperties.MessageId == "CANCEL")
             {
-                m_Cts?.Cancel();
+                try
+                {
+                    m_Cts?.Cancel();
+                }
+                catch (ObjectDisposedException) { }
             }
         }
 
