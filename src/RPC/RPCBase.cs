@@ -274,8 +274,8 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
             var dataBytes = new ReadOnlyMemory<byte>(body);
 
             m_Log.InfoFormat("Reply to {0}. corrId:{1} msgId:{2} ({3} bytes)...", replyTo, corrId, props.MessageId, dataBytes.Length);
-            // A publish failure removes the entry and faults the wait, so the call ends at once
-            // with the exception instead of waiting for a reply that cannot come.
+            // A publish failure faults the wait, so the call ends at once with the exception
+            // instead of waiting for a reply that cannot come.
             try
             {
                 ((DefaultBasicConsumer)m_CallBackConsumer).Model.BasicPublish("", replyTo, props, dataBytes);
@@ -283,7 +283,6 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
             catch (Exception ex)
             {
                 m_Log.ErrorFormat("Could not publish to queue {0}", replyTo, ex);
-                m_CallbackMapper.TryRemove(new KeyValuePair<string, TaskCompletionSource<CommModel>>(corrId, tcs));
                 tcs.TrySetException(ex);
             }
 
@@ -298,7 +297,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
                 if (!t.IsFaulted && t.Exception == null)
                     return t.Result;
 
-                // A timed-out request no longer waits, so its entry goes too.
+                // A request that failed or timed out no longer waits, so its entry goes too.
                 m_CallbackMapper.TryRemove(new KeyValuePair<string, TaskCompletionSource<CommModel>>(corrId, tcs));
                 return new CommModel()
                 {
