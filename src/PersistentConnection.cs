@@ -157,7 +157,7 @@ namespace RaldaNo.TDMessage.RabbitMQ
                     // Reconnected fires only if a shutdown was seen earlier, so the first connect
                     // is not reported as a reconnect.
                     if (DisconnectionTime.HasValue && OnReconnected != null)
-                        OnReconnected(this, System.EventArgs.Empty);
+                        OnReconnected(this, EventArgs.Empty);
                     return true;
                 }
                 else
@@ -217,7 +217,7 @@ namespace RaldaNo.TDMessage.RabbitMQ
                     // Subscribers such as RPCBase rebuild their consumers and channels in response
                     // to this event.
                     if (DisconnectionTime.HasValue && OnReconnected != null)
-                        OnReconnected(this, System.EventArgs.Empty);
+                        OnReconnected(this, EventArgs.Empty);
                     return true;
                 }
                 else

@@ -265,7 +265,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
             // late reply finds nothing to complete.
             cancellationToken.Register(() =>
             {
-                if (m_CallbackMapper.TryRemove(corrId, out var tmp))
+                if (m_CallbackMapper.TryRemove(corrId, out _))
                 {
                     OnCancel(corrId);
                 }
@@ -278,7 +278,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
             // instead of waiting for a reply that cannot come.
             try
             {
-                ((DefaultBasicConsumer)m_CallBackConsumer).Model.BasicPublish("", replyTo, props, dataBytes);
+                m_CallBackConsumer.Model.BasicPublish("", replyTo, props, dataBytes);
             }
             catch (Exception ex)
             {
@@ -347,7 +347,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
         {
             try
             {
-                var props = ((DefaultBasicConsumer)m_CallBackConsumer).Model.CreateBasicProperties();
+                var props = m_CallBackConsumer.Model.CreateBasicProperties();
                 props.CorrelationId = ToCorrelationId(taskId);
                 props.MessageId = command;
                 // The timestamp holds a Windows file time, not Unix seconds, so receivers must
@@ -361,7 +361,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
 
                 m_Log.InfoFormat("Sending command {0} for task:{1} bodyLength:{2} to exchange {3} ...", command, taskId, body?.Length ?? 0, CommandExchangeName);
 
-                ((DefaultBasicConsumer)m_CallBackConsumer).Model.BasicPublish(CommandExchangeName, taskId, props, new ReadOnlyMemory<byte>(body));
+                m_CallBackConsumer.Model.BasicPublish(CommandExchangeName, taskId, props, new ReadOnlyMemory<byte>(body));
             }
             catch (Exception ex)
             {

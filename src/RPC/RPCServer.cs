@@ -97,7 +97,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
                 }
                 catch (Exception ex)
                 {
-                    m_Log.Error($"Could not dispose Command consumer!", ex);
+                    m_Log.Error("Could not dispose Command consumer!", ex);
                 }
                 finally
                 {
@@ -113,7 +113,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
                 }
                 catch (Exception ex)
                 {
-                    m_Log.Error($"Could not dispose Work consumer!", ex);
+                    m_Log.Error("Could not dispose Work consumer!", ex);
                 }
                 finally
                 {
@@ -288,7 +288,7 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
                     }
                     catch (Exception ex)
                     {
-                        m_Log.Error($"Could not Notify. Ignore the error and continue.", ex);
+                        m_Log.Error("Could not Notify. Ignore the error and continue.", ex);
                     }
 
                     // Clears any token source left from an earlier task before creating a new one.
