@@ -20,7 +20,7 @@ namespace RaldaNo.TDMessage.RabbitMQ
         IModel CreateModel();
 
         /// <summary>
-        /// Presumably a quicker connect attempt than TryConnect; both report success.
+        /// Quicker connect attempt than TryConnect; both report success.
         /// </summary>
         bool TryConnectFast();
 

@@ -200,8 +200,8 @@ namespace RaldaNo.TDMessage.RabbitMQ.RPC
             CommModel result;
             try
             {
-                // Blocks the consumer thread for up to 6000 (passed to ReplyBackAndWait) while the
-                // client confirms; the reply carries the task body used further down.
+                // Blocks the consumer thread for up to 6000 ms (passed to ReplyBackAndWait) while
+                // the client confirms; the reply carries the task body used further down.
                 result = Task.Run(async () =>
                 {
                     return await ReplyBackAndWait(ea.BasicProperties.ReplyTo, replyProps, null, default(CancellationToken), 6000).ConfigureAwait(false);
